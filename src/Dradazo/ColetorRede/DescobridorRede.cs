@@ -46,15 +46,15 @@ public sealed class DescobridorRede
         IEnumerable<FaixaDto> faixas,
         IReadOnlyList<string> communities,
         CancellationToken ct,
-        bool icmpAtivo = true,
-        int paralelismo = 30,
-        int? timeoutMs = null)
+        bool incluirIcmp = true,
+        int leiturasSimultaneas = 30,
+        int? bufferRespostaMs = null)
     {
         var alvos = new List<(int? FaixaId, string Ip)>();
         foreach (var faixa in faixas)
             foreach (var ip in Expandir(faixa.Inicio, faixa.Fim).Take(256))
                 alvos.Add((faixa.Id, ip));
-        return await VarrerAlvosAsync(alvos, communities, ct, icmpAtivo, paralelismo, timeoutMs);
+        return await VarrerAlvosAsync(alvos, communities, ct, incluirIcmp, leiturasSimultaneas, bufferRespostaMs);
     }
 
     /// <summary>
@@ -65,9 +65,9 @@ public sealed class DescobridorRede
         IEnumerable<string> ips,
         IReadOnlyList<string> communities,
         CancellationToken ct,
-        bool icmpAtivo = true,
-        int paralelismo = 30,
-        int? timeoutMs = null,
+        bool incluirIcmp = true,
+        int leiturasSimultaneas = 30,
+        int? bufferRespostaMs = null,
         int? faixaId = null)
     {
         var alvos = ips
@@ -75,7 +75,7 @@ public sealed class DescobridorRede
             .Where(ip => !string.IsNullOrWhiteSpace(ip))
             .Distinct()
             .Select(ip => (faixaId, ip));
-        return await VarrerAlvosAsync(alvos, communities, ct, icmpAtivo, paralelismo, timeoutMs);
+        return await VarrerAlvosAsync(alvos, communities, ct, incluirIcmp, leiturasSimultaneas, bufferRespostaMs);
     }
 
     /// <summary>
