@@ -90,7 +90,7 @@ public static class Messenger
                 throw new TimeoutException($"Sem resposta SNMP de {endpoint} em {timeout} ms.");
             }
 
-            var resposta = LerResposta(buffer.AsSpan(0, lidos).ToArray());
+            var resposta = LerResposta(buffer[..lidos]);
             if (resposta.Id == id)
                 return (resposta.Erro, resposta.Indice, resposta.Variaveis);
         }
