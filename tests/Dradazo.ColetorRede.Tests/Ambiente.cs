@@ -42,7 +42,7 @@ public sealed class Ambiente : IAsyncLifetime
         File.WriteAllText(arquivo, dados.ToJsonString());
         var api = new Processo("dotnet", null, null, Path.Combine(_pasta, "api", "Dradazo.Api.dll"),
             "--urls", $"http://127.0.0.1:{porta}", "--dados", arquivo);
-        Assert.True(await api.EsperarAsync(l => l.Contains("pronto"), 60), string.Join('\n', api.Linhas));
+        Assert.True(await api.EsperarAsync(l => l.Contains("pronto"), 60), api.Texto);
         return api;
     }
 
@@ -69,7 +69,7 @@ public sealed class Ambiente : IAsyncLifetime
     /// <summary>Copies the published collector to a folder of its own, so its appsettings.json can change.</summary>
     public string CopiarColetor()
     {
-        var destino = Directory.CreateTempSubdirectory("dradazo-coletor-").FullName;
+        var destino = Directory.CreateDirectory(Path.Combine(_pasta, Path.GetRandomFileName())).FullName;
         foreach (var arquivo in Directory.GetFiles(Coletor))
             File.Copy(arquivo, Path.Combine(destino, Path.GetFileName(arquivo)));
         return destino;
@@ -79,12 +79,13 @@ public sealed class Ambiente : IAsyncLifetime
     {
         Api?.Dispose();
         await Executar("bash", Path.Combine(Raiz, "stubs/dispositivos/dispositivos.sh"), "stop");
+        Directory.Delete(_pasta, recursive: true);
     }
 
     private static async Task Executar(string programa, params string[] argumentos)
     {
         using var processo = new Processo(programa, null, null, argumentos);
-        Assert.True(await processo.TerminarAsync(600) == 0, string.Join('\n', processo.Linhas));
+        Assert.True(await processo.TerminarAsync(600) == 0, processo.Texto);
     }
 
     private static string EncontrarRaiz(string pasta)
