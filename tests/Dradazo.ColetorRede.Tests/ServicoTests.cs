@@ -32,11 +32,12 @@ public sealed class ServicoTests(Ambiente ambiente)
     {
         var (api, _) = await ambiente.CicloAsync();
 
-        var relatorios = api.Where(l => l.StartsWith("comando ")).Select(l => l.Split(' ', 4)).ToList();
+        var relatorios = api.Where(l => l.StartsWith("comando ")).Select(l => l.Split(' ', 4))
+            .Select(r => (Comando: $"{r[1]} {r[2]}", Corpo: JsonNode.Parse(r[3])!)).ToList();
         Assert.Equal(
             ["101 consultar_ip concluido 2", "102 atualizar_contadores concluido 1", "103 busca_rapida concluido 4", "104 consultar_ip falhou 0"],
-            relatorios.Select(r => $"{r[1]} {r[2]} {JsonNode.Parse(r[3])!["status"]} {JsonNode.Parse(r[3])!["encontrados"]}"));
-        Assert.Contains("requires an element of type 'String'", (string)JsonNode.Parse(relatorios[3][3])!["mensagem"]!);
+            relatorios.Select(r => $"{r.Comando} {r.Corpo["status"]} {r.Corpo["encontrados"]}"));
+        Assert.Contains("requires an element of type 'String'", (string)relatorios[3].Corpo["mensagem"]!);
     }
 
     [Fact]
