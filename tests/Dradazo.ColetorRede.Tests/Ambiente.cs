@@ -47,9 +47,9 @@ public sealed class Ambiente : IAsyncLifetime
     }
 
     /// <summary>Starts the published collector plainly from its own folder, with the API's URL and the token in its environment.</summary>
-    public Processo IniciarColetor(string url, string token = Token)
+    public Processo IniciarColetor(string url)
         => new(Path.Combine(Coletor, "Dradazo.ColetorRede"), Coletor,
-            new Dictionary<string, string> { ["Dradazo__ApiUrl"] = url, ["Dradazo__ColetorToken"] = token });
+            new Dictionary<string, string> { ["Dradazo__ApiUrl"] = url, ["Dradazo__ColetorToken"] = Token });
 
     /// <summary>
     /// One run of the service against the stand-in on 8000, until its first full scan is uploaded:

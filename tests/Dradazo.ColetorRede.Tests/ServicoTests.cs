@@ -41,16 +41,23 @@ public sealed class ServicoTests(Ambiente ambiente)
     }
 
     [Fact]
-    public async Task SemTokenOuComMonitoramentoDesligadoNadaEVarrido()
+    public async Task SemTokenEsperaAAtivacaoEComMonitoramentoDesligadoNadaEVarrido()
     {
         using var api = await ambiente.IniciarApiAsync(8001, dados => dados["config"]!["monitoramento_ativo"] = false);
+        var pasta = ambiente.CopiarColetor();
+        File.WriteAllText(Path.Combine(pasta, "appsettings.json"), """{ "Dradazo": { "ApiUrl": "http://127.0.0.1:8001", "ColetorToken": "" } }""");
 
-        using (var semToken = ambiente.IniciarColetor("http://127.0.0.1:8001", token: ""))
-            Assert.True(await semToken.EsperarAsync(l => l.Contains("Token da empresa não configurado."), 60), semToken.Texto);
+        using var coletor = new Processo(Path.Combine(pasta, "Dradazo.ColetorRede"), pasta, null);
+        Assert.True(await coletor.EsperarAsync(l => l.Contains("Token da empresa não configurado."), 60), coletor.Texto);
         Assert.DoesNotContain(api.Linhas, l => l.StartsWith("heartbeat"));
 
-        using var coletor = ambiente.IniciarColetor("http://127.0.0.1:8001");
-        Assert.True(await coletor.EsperarAsync(l => l.Contains("Monitoramento desabilitado no painel. Aguardando."), 60), coletor.Texto);
+        // Activated while the service waits, as its warning asks: the next cycles send the new token.
+        using (var ativacao = new Processo(Path.Combine(pasta, "Dradazo.ColetorRede"), pasta, null, "--config"))
+        {
+            ativacao.Escrever($"\n{Ambiente.Token}\n");
+            Assert.Equal(0, await ativacao.TerminarAsync(60));
+        }
+        Assert.True(await coletor.EsperarAsync(l => l.Contains("Monitoramento desabilitado no painel. Aguardando."), 90), coletor.Texto);
         Assert.Contains("heartbeat {}", api.Linhas);
         Assert.DoesNotContain(api.Linhas, l => l.StartsWith("comando ") || l.StartsWith("descoberta "));
     }

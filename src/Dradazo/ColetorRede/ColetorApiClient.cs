@@ -1,6 +1,7 @@
 /*
  * Wraps every call the collector makes to the central API over one HttpClient, which the
- * constructor sets up with a base address, a JSON Accept header and a bearer token. EstadoAsync
+ * constructor sets up with a base address, a JSON Accept header and a bearer token; each heartbeat
+ * takes the token from the settings again. EstadoAsync
  * reads ranges, communities, targets and scan settings in one GET and fills in defaults, while
  * FaixasAsync and ComandosAsync are thinner reads. Heartbeats, finished commands and discovered
  * devices go out as JSON POSTs, and GarantirOkAsync turns their failures into exceptions that
@@ -31,6 +32,7 @@ public sealed class ColetorApiClient
     public ColetorApiClient(HttpClient http, IConfiguration config)
     {
         _http = http;
+        _config = config;
         // The base always ends in exactly one slash, so the relative paths below are appended to
         // it rather than replacing its last segment.
         _http.BaseAddress = EnderecoBase(config["Dradazo:ApiUrl"]);
@@ -44,6 +46,10 @@ public sealed class ColetorApiClient
     /// </summary>
     public async Task HeartbeatAsync(CancellationToken ct)
     {
+        // The worker reads the token again every cycle, and this first call of the cycle sends the
+        // same one, so a token written by --config while the service runs is used from then on.
+        _http.DefaultRequestHeaders.Authorization =
+            new AuthenticationHeaderValue("Bearer", _config["Dradazo:ColetorToken"]);
         HttpResponseMessage resposta = await _http.PostAsJsonAsync(
             "api/coletor/heartbeat",
             new { },
@@ -170,6 +176,7 @@ public sealed class ColetorApiClient
     }
 
     private readonly HttpClient _http;
+    private readonly IConfiguration _config;
 
     /// <summary>
     /// Resolve a base da API a partir do endereço do servidor, garantindo uma única barra final.
