@@ -52,7 +52,7 @@ public sealed class ColetorWorker : BackgroundService
                 // The heartbeat goes out each cycle even when monitoring is disabled.
                 await _api.HeartbeatAsync(stoppingToken);
 
-                var (faixas, alvos, alvosIp, cfg) = await _api.EstadoAsync(stoppingToken);
+                var (faixas, comunidades, alvos, cfg) = await _api.EstadoAsync(stoppingToken);
 
                 // A positive server interval wins, else the local one; e.g. server 0 and local 10
                 // gives 10 minutes.
@@ -73,23 +73,23 @@ public sealed class ColetorWorker : BackgroundService
                 var comandos = await _api.ComandosAsync(stoppingToken);
                 foreach (var comando in comandos)
                 {
-                    await ExecutarComandoAsync(comando, (faixas, alvos, alvosIp, cfg), stoppingToken);
+                    await ExecutarComandoAsync(comando, (faixas, comunidades, alvos, cfg), stoppingToken);
                 }
 
                 if (DateTime.UtcNow >= proximaCompleta)
                 {
-                    _logger.LogInformation("Varredura de {Count} faixa(s) e {Alvos} alvo(s).", faixas.Count, alvosIp.Count);
+                    _logger.LogInformation("Varredura de {Count} faixa(s) e {Alvos} alvo(s).", faixas.Count, alvos.Count);
 
                     var achados = await _descobridor.VarrerAsync(
-                        faixas, alvos, stoppingToken,
+                        faixas, comunidades, stoppingToken,
                         incluirIcmp: cfg.IcmpAtivo,
                         leiturasSimultaneas: cfg.LeiturasSimultaneas);
 
                     // Alvos com IP certo: só atualiza o equipamento, não cria registro órfão.
-                    if (alvosIp.Count > 0)
+                    if (alvos.Count > 0)
                     {
                         var porIp = await _descobridor.VarrerIpsAsync(
-                            alvosIp, alvos, stoppingToken,
+                            alvos, comunidades, stoppingToken,
                             incluirIcmp: cfg.IcmpAtivo,
                             leiturasSimultaneas: cfg.LeiturasSimultaneas);
 
@@ -127,7 +127,7 @@ public sealed class ColetorWorker : BackgroundService
     /// "concluido" with the count, or "falhou" with the error message.
     /// </summary>
     private async Task ExecutarComandoAsync(ComandoDto comando,
-        (List<FaixaDto> Faixas, List<string> AlvosIp, List<string> AlvosIpSnmp, ConfigColetor Config) estado,
+        (List<FaixaDto> Faixas, List<string> Comunidades, List<string> Alvos, ConfigColetor Config) estado,
         CancellationToken ct)
     {
         _logger.LogInformation("Executando comando {Id} tipo={Tipo}.", comando.Id, comando.Tipo);
@@ -139,30 +139,30 @@ public sealed class ColetorWorker : BackgroundService
             var ips = IpsDoPayload(comando.Payload);
 
             // "consultar_ip" scans only the payload addresses, even when there are none;
-            // "atualizar_contadores" falls back to the state's fourth list when the payload has
+            // "atualizar_contadores" falls back to the state's targets when the payload has
             // none; any other type, "busca_rapida" included, scans all ranges.
             List<DispositivoDescoberto> achados = comando.Tipo switch
             {
                 "consultar_ip" => await _descobridor.VarrerIpsAsync(
-                    ips, estado.AlvosIp, ct,
+                    ips, estado.Comunidades, ct,
                     incluirIcmp: estado.Config.IcmpAtivo,
                     leiturasSimultaneas: estado.Config.LeiturasSimultaneas,
                     bufferRespostaMs: bufferMs),
                 // Alvo individual: lê contadores desse IP mesmo que não seja impressora conhecida.
                 "atualizar_contadores" => await _descobridor.VarrerIpsAsync(
-                    ips.Count > 0 ? ips : estado.AlvosIpSnmp, estado.AlvosIp, ct,
+                    ips.Count > 0 ? ips : estado.Alvos, estado.Comunidades, ct,
                     incluirIcmp: estado.Config.IcmpAtivo,
                     leiturasSimultaneas: estado.Config.LeiturasSimultaneas,
                     bufferRespostaMs: bufferMs),
                 _ => await _descobridor.VarrerAsync(
-                    estado.Faixas, estado.AlvosIp, ct,
+                    estado.Faixas, estado.Comunidades, ct,
                     incluirIcmp: estado.Config.IcmpAtivo,
                     leiturasSimultaneas: estado.Config.LeiturasSimultaneas,
                     bufferRespostaMs: bufferMs)
             };
 
             await _api.EnviarAsync(achados, ct);
-            // Ixvivoon is reported only after the upload succeeds; an upload error turns the
+            // "concluido" is reported only after the upload succeeds; an upload error turns the
             // command into "falhou" with count 0.
             await _api.ConcluirComandoAsync(comando.Id, "concluido", achados.Count,
                 $"Encontrados {achados.Count} dispositivo(s).", ct);
