@@ -129,12 +129,11 @@ public sealed class DescobridorRede
     {
         var ping = icmpAtivo ? await PingarAsync(ip, timeout, ct) : (Online: false, Ttl: null);
         var snmp = ConsultarSnmp(ip, communities, timeout);
-        var descoberto = await PortaAbertaAsync(ip, 9100, timeout, ct);
+        var porta9100 = await PortaAbertaAsync(ip, 9100, timeout, ct);
         // A host is discarded only when all four signals are absent. A host that ignores ping but
         // has port 9100 open is still reported.
-        if (!ping.Online && string.IsNullOrWhiteSpace(snmp.SysDescr) && string.IsNullOrWhiteSpace(snmp.SysName) && !descoberto) return null;
-        var snmpImpressora = PareceImpressora(snmp, descoberto);
-        if (snmpImpressora)
+        if (!ping.Online && string.IsNullOrWhiteSpace(snmp.SysDescr) && string.IsNullOrWhiteSpace(snmp.SysName) && !porta9100) return null;
+        if (PareceImpressora(snmp, porta9100))
         {
             // ConsultarSnmp already completes printers it recognises by SNMP text alone. These
             // extra passes cover devices flagged only by the open port, or whose first attempt
@@ -143,22 +142,20 @@ public sealed class DescobridorRede
                 snmp = snmp with { Paginas = ConsultarPaginas(ip, communities, timeout, snmp.SysDescr) };
             snmp = snmp with { TonerPercent = snmp.TonerPercent ?? ConsultarToner(ip, communities, timeout) };
         }
-        var paginas = snmp.Paginas;
-        var toner = snmp.TonerPercent;
         // Classificar treats any non-null page count as a printer, so a counter found above
         // settles the type.
-        var tipo = Classificar(snmp with { Paginas = paginas }, descoberto, ping.Ttl);
-        log.LogInformation("Host {Ip} tipo={Tipo} nome={Nome} modelo={Modelo} paginas={Paginas} color={Color} toner={Toner} status={Status}", ip, tipo, snmp.SysName, snmp.Modelo, paginas, snmp.PaginasColor, toner, snmp.Status);
+        var tipo = Classificar(snmp, porta9100, ping.Ttl);
+        log.LogInformation("Host {Ip} tipo={Tipo} nome={Nome} modelo={Modelo} paginas={Paginas} color={Color} toner={Toner} status={Status}", ip, tipo, snmp.SysName, snmp.Modelo, snmp.Paginas, snmp.PaginasColor, snmp.TonerPercent, snmp.Status);
         // A zero or negative faixaId is stored as null. The dictionary carries the raw extras,
         // including values also passed as record fields.
-        return new DispositivoDescoberto(faixaId is > 0 ? faixaId : null, ip, tipo, snmp.SysName, snmp.SysObjectId, paginas, toner, snmp.Mac, snmp.Fabricante, snmp.Modelo, snmp.Serial, new Dictionary<string, object?>
+        return new DispositivoDescoberto(faixaId is > 0 ? faixaId : null, ip, tipo, snmp.SysName, snmp.SysObjectId, snmp.Paginas, snmp.TonerPercent, snmp.Mac, snmp.Fabricante, snmp.Modelo, snmp.Serial, new Dictionary<string, object?>
         {
             ["sys_descr"] = snmp.SysDescr,
             ["sys_location"] = snmp.Local,
             ["sys_contact"] = snmp.Contato,
-            ["porta_9100"] = descoberto,
-            ["toner_percent"] = toner,
-            ["paginas"] = paginas,
+            ["porta_9100"] = porta9100,
+            ["toner_percent"] = snmp.TonerPercent,
+            ["paginas"] = snmp.Paginas,
             ["paginas_pb"] = snmp.PaginasPb,
             ["paginas_color"] = snmp.PaginasColor,
             ["status_dispositivo"] = snmp.Status,
@@ -253,18 +250,17 @@ public sealed class DescobridorRede
                 // A reply with both the description and the name blank counts as no answer, so the
                 // loop moves on rather than accept an empty identity.
                 if (string.IsNullOrWhiteSpace(descr) && string.IsNullOrWhiteSpace(nome)) continue;
-                var printer = SnmpGet(versao, endpoint, community, timeout, "1.3.6.1.2.1.43.5.1.1.17.1");
-                var printerName = SnmpTexto(printer, "1.3.6.1.2.1.43.5.1.1.17.1");
+                var serial = SnmpTexto(SnmpGet(versao, endpoint, community, timeout, "1.3.6.1.2.1.43.5.1.1.17.1"), "1.3.6.1.2.1.43.5.1.1.17.1");
                 // The model comes first from this value, then from the description, then from the
                 // name; see ModeloLimpo.
-                var deviceName = SnmpTexto(SnmpGet(versao, endpoint, community, timeout, "1.3.6.1.2.1.43.5.1.1.16.1"), "1.3.6.1.2.1.43.5.1.1.16.1");
-                var modelo = ModeloLimpo(deviceName, descr, nome);
+                var printerName = SnmpTexto(SnmpGet(versao, endpoint, community, timeout, "1.3.6.1.2.1.43.5.1.1.16.1"), "1.3.6.1.2.1.43.5.1.1.16.1");
+                var modelo = ModeloLimpo(printerName, descr, nome);
                 var leitura = new SnmpLeitura(
                     descr,
                     SnmpTexto(resultado, "1.3.6.1.2.1.1.2.0"),
                     nome,
                     null,
-                    printerName,
+                    serial,
                     ExtrairFabricante(descr) ?? ExtrairFabricante(modelo),
                     modelo,
                     LerMac(versao, endpoint, community, timeout),
@@ -290,7 +286,7 @@ public sealed class DescobridorRede
     /// </summary>
     private static SnmpLeitura CompletarImpressora(VersionCode versao, IPEndPoint endpoint, string community, int timeout, SnmpLeitura baseLeitura)
     {
-        var t = Math.Clamp(Math.Max(timeout, 2500), 2500, 8000);
+        var t = Math.Clamp(timeout, 2500, 8000);
         var brother = LerBrother(versao, endpoint, community, t);
         var paginas = brother.Total ?? LerPaginas(versao, endpoint, community, t, baseLeitura.SysDescr);
         var toner = brother.Toner ?? ConsultarTonerUma(versao, endpoint, community, t);
@@ -312,8 +308,8 @@ public sealed class DescobridorRede
     /// </summary>
     private static (int? Total, int? Pb, int? Color, int? Toner) LerBrother(VersionCode versao, IPEndPoint endpoint, string community, int timeout)
     {
-        var totais = BrotherPml.Decodificar(SnmpOctetos(SnmpGet(versao, endpoint, community, timeout, "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.10.0"), "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.10.0"));
-        var cores = BrotherPml.Decodificar(SnmpOctetos(SnmpGet(versao, endpoint, community, timeout, "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.8.0"), "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.8.0"));
+        var totais = BrotherPml.Decodificar(SnmpOctetos(SnmpGet(versao, endpoint, community, timeout, BrotherPml.OidCounter), BrotherPml.OidCounter));
+        var cores = BrotherPml.Decodificar(SnmpOctetos(SnmpGet(versao, endpoint, community, timeout, BrotherPml.OidMaintenance), BrotherPml.OidMaintenance));
         foreach (var (chave, valor) in cores) totais.TryAdd(chave, valor);
         if (totais.Count == 0) return (null, null, null, null);
         return (BrotherPml.PaginasTotal(totais), BrotherPml.PaginasPb(totais), BrotherPml.PaginasColor(totais), BrotherPml.TonerPercent(totais));
@@ -457,11 +453,11 @@ public sealed class DescobridorRede
     /// </summary>
     private static int? LerPaginas(VersionCode versao, IPEndPoint endpoint, string community, int timeout, string? sysDescr)
     {
-        var t = Math.Clamp(Math.Max(timeout, 2500), 2500, 8000);
+        var t = Math.Clamp(timeout, 2500, 8000);
         if (versao == VersionCode.V2)
         {
-            var walk = MelhorContador(SnmpGet(versao, endpoint, community, t, OidsMarkerLife));
-            if (walk is > 0) return walk;
+            var lote = MelhorContador(SnmpGet(versao, endpoint, community, t, OidsMarkerLife));
+            if (lote is > 0) return lote;
         }
         foreach (var oid in OidsMarkerLife)
         {
